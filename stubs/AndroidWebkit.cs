@@ -161,7 +161,7 @@ namespace Android.Webkit
         {
             if (!CanGoBack()) return;
             var (url, html) = _history[--_index];
-            _history.RemoveRange(_index, _history.Count - _index);
+            _history.RemoveRange(_index + 1, _history.Count - _index - 1);
             if (html is null) LoadUrl(url);
             else LoadDataWithBaseURL(url, html, "text/html", "UTF-8", null);
         }
@@ -224,9 +224,12 @@ namespace Android.Webkit
         void Finished(int generation, string url, string? html)
         {
             if (generation != _generation) return;
-            _history.RemoveRange(_index + 1, _history.Count - _index - 1);
-            _history.Add((url, html));
-            _index = _history.Count - 1;
+            if (_index < 0 || _history[_index] != (url, html))
+            {
+                _history.RemoveRange(_index + 1, _history.Count - _index - 1);
+                _history.Add((url, html));
+                _index = _history.Count - 1;
+            }
             _chrome.OnProgressChanged(this, 100);
             Device.Show("page-finished " + url);
             _client.OnPageFinished(this, url);
