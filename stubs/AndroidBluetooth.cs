@@ -46,7 +46,7 @@ namespace Android.Bluetooth
 
         public void Connect()
         {
-            if (_device.Name is null)
+            if (_device.Name is null || Interlocked.Decrement(ref Device.RefuseConnects) >= 0)
                 throw new Java.IO.IOException($"{_device.Address}: no paired device answers");
             _path = Device.DataPath("bluetooth", _device.Address + ".bin");
             _output = File.Create(_path);

@@ -21,6 +21,8 @@ public static class Device
     public static readonly HashSet<string> Denied = new();
     static readonly HashSet<string> Granted = new();
     public static volatile string? CameraFile;
+    /// <summary>How many connection attempts the paired devices refuse before answering (none on the host).</summary>
+    public static int RefuseConnects;
     public static readonly List<Activity> Stack = new();
     public static readonly ManualResetEventSlim Stopped = new(false);
 

@@ -19,9 +19,12 @@ sealed class Host : IDisposable
     public readonly List<string> Seen = new();
     public readonly string DataDir;
 
-    public Host(params string[] args) : this(NewDataDir(), args) { }
+    public Host(params string[] args) : this(args, NewDataDir()) { }
 
-    public Host(string dataDir, params string[] args)
+    /// <summary>Starts the host on a data folder that an earlier run used.</summary>
+    public static Host InData(string dataDir, params string[] args) => new(args, dataDir);
+
+    Host(string[] args, string dataDir)
     {
         DataDir = dataDir;
         var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true };

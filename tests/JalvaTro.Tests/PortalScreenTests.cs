@@ -64,7 +64,7 @@ public class PortalScreenTests
         host.Send("quit");
         Assert.True(host.Exited());
 
-        using var again = new Host(host.DataDir);
+        using var again = Host.InData(host.DataDir);
         again.Expect("load https://portal.example/login?_ixApp=1.5.7");
         again.Expect("html https://elraren.local/status/: Unable to load ElrarenOnCloud");
         again.Send("tap elraren://mode-toggle");
