@@ -39,9 +39,8 @@ namespace Android.Content
         public Net.Uri? Data { get; private set; }
         public string? Type { get; private set; }
         public System.Type? Component { get; }
-        public ActivityFlags Flags { get; private set; }
 
-        public Intent AddFlags(ActivityFlags flags) { Flags |= flags; return this; }
+        public Intent AddFlags(ActivityFlags flags) => this;
         public Intent SetDataAndType(Net.Uri? data, string? type) { Data = data; Type = type; return this; }
         public Intent PutExtra(string name, string? value) { _extras[name] = value; return this; }
         public string? GetStringExtra(string name) => _extras.GetValueOrDefault(name);
@@ -140,7 +139,7 @@ namespace Android.Content.PM
         ScreenSize = 0x400, SmallestScreenSize = 0x800
     }
 
-    public enum ScreenOrientation { Unspecified = -1, Portrait = 1 }
+    public enum ScreenOrientation { Portrait = 1 }
 
     public sealed class PackageInfo : Java.Lang.Object
     {

@@ -14,14 +14,14 @@ namespace Android.Util
 
 namespace Android.Views
 {
-    public enum ViewStates { Visible = 0, Invisible = 4, Gone = 8 }
+    public enum ViewStates { Visible = 0, Gone = 8 }
 
-    public enum LayerType { None = 0, Software = 1, Hardware = 2 }
+    public enum LayerType { Software = 1, Hardware = 2 }
 
     [Flags]
     public enum GravityFlags { Top = 0x30, Left = 0x3 }
 
-    public enum MeasureSpecMode { Unspecified = 0, Exactly = 0x40000000 }
+    public enum MeasureSpecMode { Exactly = 0x40000000 }
 
     [Flags]
     public enum SystemUiFlags
@@ -172,7 +172,7 @@ namespace Android.Widget
         }
     }
 
-    public enum Orientation { Horizontal = 0, Vertical = 1 }
+    public enum Orientation { Vertical = 1 }
 
     public class LinearLayout : ViewGroup
     {
@@ -201,7 +201,7 @@ namespace Android.Widget
         public bool Indeterminate { get; set; }
     }
 
-    public enum ToastLength { Short = 0, Long = 1 }
+    public enum ToastLength { Long = 1 }
 
     public sealed class Toast : Java.Lang.Object
     {

@@ -25,7 +25,7 @@ namespace Android.Net
 
 namespace Android.Net.Http
 {
-    public enum SslErrorType { Notyetvalid = 0, Expired = 1, Idmismatch = 2, Untrusted = 3 }
+    public enum SslErrorType { Untrusted = 3 }
 
     public sealed class SslError : Java.Lang.Object
     {

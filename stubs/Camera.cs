@@ -183,10 +183,10 @@ namespace Android.Gms.Tasks
         readonly List<Action> _waiting = new();
         bool _complete;
         Java.Lang.Object? _result;
-        public bool IsSuccessful { get; private set; }
+        bool _successful;
 
         public Task AddOnSuccessListener(IOnSuccessListener listener) =>
-            When(() => { if (IsSuccessful) listener.OnSuccess(_result); });
+            When(() => { if (_successful) listener.OnSuccess(_result); });
 
         public Task AddOnCompleteListener(IOnCompleteListener listener) => When(() => listener.OnComplete(this));
 
@@ -205,7 +205,7 @@ namespace Android.Gms.Tasks
             lock (_waiting)
             {
                 _result = result;
-                IsSuccessful = successful;
+                _successful = successful;
                 _complete = true;
                 foreach (var action in _waiting) Looper.MainLooper!.Post(action);
                 _waiting.Clear();
