@@ -123,12 +123,16 @@ namespace Android.Views
     }
 
     /// <summary>Creates a layout's views by tag from Resources/layout/NAME.xml, with their ids.</summary>
-    static class LayoutInflater
+    internal static class LayoutInflater
     {
         static readonly XNamespace AndroidNs = "http://schemas.android.com/apk/res/android";
 
         static string NameOf(Type constants, int value) =>
             constants.GetFields().First(f => (int)f.GetValue(null)! == value).Name;
+
+        /// <summary>The view id that the resource designer gives the name.</summary>
+        public static int IdNamed(string name) =>
+            (int)typeof(_Microsoft.Android.Resource.Designer.ResourceConstant.Id).GetField(name)!.GetValue(null)!;
 
         public static View Inflate(Context context, int layoutResId)
         {
@@ -149,7 +153,7 @@ namespace Android.Views
             };
             var id = (string?)element.Attribute(AndroidNs + "id");
             if (id?.StartsWith("@+id/") == true)
-                view.Id = (int)typeof(_Microsoft.Android.Resource.Designer.ResourceConstant.Id).GetField(id[5..])!.GetValue(null)!;
+                view.Id = IdNamed(id[5..]);
             foreach (var child in element.Elements())
                 ((ViewGroup)view).AddView(Create(context, child));
             return view;

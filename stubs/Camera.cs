@@ -27,8 +27,8 @@ namespace Android.Media
     public sealed class Image : Java.Lang.Object
     {
         internal Image(int width, int height, byte[] luminance) { Width = width; Height = height; Luminance = luminance; }
-        public int Width { get; }
-        public int Height { get; }
+        internal int Width { get; }
+        internal int Height { get; }
         internal byte[] Luminance { get; }
 
         /// <summary>Reads a binary PGM (P5) or PPM (P6) file with 8-bit samples.</summary>

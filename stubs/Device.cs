@@ -14,11 +14,11 @@ public static class Device
     static readonly XNamespace AndroidNs = "http://schemas.android.com/apk/res/android";
 
     /// <summary>Where the device shows what happens, one line each.</summary>
-    public static Action<string> Show = Console.WriteLine;
+    public static void Show(string line) => Console.WriteLine(line);
     public static string DataDir = Path.Combine(
         System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData), "jalvatro");
     public static readonly List<(string Name, string Address)> Paired = new();
-    public static readonly HashSet<string> Denied = new();
+    static readonly HashSet<string> Denied = new();
     static readonly HashSet<string> Granted = new();
     public static volatile string? CameraFile;
     /// <summary>How many connection attempts the paired devices refuse before answering (none on the host).</summary>

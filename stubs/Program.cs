@@ -57,7 +57,7 @@ bool Run(string command, string rest)
             Device.CameraFile = Path.GetFullPath(rest);
             break;
         case "click":
-            var id = (int)typeof(_Microsoft.Android.Resource.Designer.ResourceConstant.Id).GetField(rest)!.GetValue(null)!;
+            var id = LayoutInflater.IdNamed(rest);
             main.Invoke(() => Device.Front!.FindViewById<View>(id)!.PerformClick());
             break;
         case "button":
