@@ -95,6 +95,8 @@ internal static class AppUpdateChecker
     private static Task ShowPromptWhenReadyAsync(Activity activity, VersionInfo info)
     {
         var tcs = new TaskCompletionSource<bool>();
+        // A detached decor view would hold posted retries until attach; the main looper always runs them.
+        var retry = new Handler(Looper.MainLooper!);
 
         void TryShow(int remaining)
         {
@@ -110,7 +112,7 @@ internal static class AppUpdateChecker
 
                     if (activity.Window?.DecorView?.WindowToken is null && remaining > 0)
                     {
-                        activity.Window?.DecorView?.PostDelayed(() => TryShow(remaining - 1), 500);
+                        retry.PostDelayed(new Java.Lang.Runnable(() => TryShow(remaining - 1)), 500);
                         return;
                     }
 
@@ -121,7 +123,7 @@ internal static class AppUpdateChecker
                 {
                     _promptOpen = false;
                     if (remaining > 0)
-                        activity.Window?.DecorView?.PostDelayed(() => TryShow(remaining - 1), 500);
+                        retry.PostDelayed(new Java.Lang.Runnable(() => TryShow(remaining - 1)), 500);
                     else
                         tcs.TrySetResult(false);
                 }

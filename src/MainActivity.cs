@@ -42,6 +42,7 @@ namespace JalvaTro
         WebView _printWebView;
         ProgressBar _progress;
         bool _printing;
+        int _printJob;
         Java.Lang.Runnable _printWatchdog;
         bool _pageFinished;
         bool _showingError;
@@ -386,7 +387,9 @@ namespace JalvaTro
                 return;
             }
 
+#if DEBUG
             WebView.SetWebContentsDebuggingEnabled(true);
+#endif
 
             var settings = _mainWebView.Settings!;
             settings.JavaScriptEnabled = true;
@@ -588,10 +591,12 @@ namespace JalvaTro
             }
 
             _printing = true;
+            _printJob++;
             ShowToast("Printing to " + printerName + "…");
             ArmPrintWatchdog();
 
             var cacheDir = CacheDir?.AbsolutePath ?? System.IO.Path.GetTempPath();
+            var job = _printJob;
             Task.Run(() =>
             {
                 try
@@ -599,7 +604,7 @@ namespace JalvaTro
                     var escData = PdfEscPosConverter.ToEscPos(base64, cacheDir);
                     if (escData == null || escData.Length == 0)
                     {
-                        RunOnUiThread(() => FinishPrint(false, "Could not convert PDF for the printer."));
+                        RunOnUiThread(() => FinishPrint(false, "Could not convert PDF for the printer.", job));
                         return;
                     }
 
@@ -608,12 +613,12 @@ namespace JalvaTro
                     {
                         FinishPrint(ok, ok
                             ? "Sent to printer."
-                            : "Print failed: " + (_printer.LastError ?? "unknown error"));
+                            : "Print failed: " + (_printer.LastError ?? "unknown error"), job);
                     });
                 }
                 catch (Exception ex)
                 {
-                    RunOnUiThread(() => FinishPrint(false, "Print error: " + ex.Message));
+                    RunOnUiThread(() => FinishPrint(false, "Print error: " + ex.Message, job));
                 }
             });
         }
@@ -652,6 +657,7 @@ namespace JalvaTro
             }
 
             _printing = true;
+            _printJob++;
             ShowToast("Printing to " + printerName + "…");
             ArmPrintWatchdog();
             DestroyPrintWebView();
@@ -708,7 +714,7 @@ namespace JalvaTro
                     return;
                 }
 
-                FinishPrint(false, "Print timed out. Check that KPC307 is on and paired, then try Print again.");
+                FinishPrint(false, "Print timed out. Check that KPC307 is on and paired, then try Print again.", _printJob);
             });
             _timeoutHandler?.PostDelayed(_printWatchdog, 20000);
         }
@@ -723,8 +729,13 @@ namespace JalvaTro
             _printWatchdog = null;
         }
 
-        void FinishPrint(bool ok, string message)
+        void FinishPrint(bool ok, string message, int job)
         {
+            if (job != _printJob)
+            {
+                return; // a job that already timed out; a newer print is running
+            }
+
             CancelPrintWatchdog();
             _printing = false;
             DestroyPrintWebView();
@@ -773,6 +784,7 @@ namespace JalvaTro
 
         internal void CaptureAndPrint(string printerAddress)
         {
+            var job = _printJob;
             Task.Run(() =>
             {
                 try
@@ -780,7 +792,7 @@ namespace JalvaTro
                     var bitmap = CapturePrintWebView();
                     if (bitmap == null)
                     {
-                        RunOnUiThread(() => FinishPrint(false, "Could not capture slip image for printing."));
+                        RunOnUiThread(() => FinishPrint(false, "Could not capture slip image for printing.", job));
                         return;
                     }
 
@@ -792,7 +804,7 @@ namespace JalvaTro
 
                     if (escData == null || escData.Length == 0)
                     {
-                        RunOnUiThread(() => FinishPrint(false, "Print data was empty."));
+                        RunOnUiThread(() => FinishPrint(false, "Print data was empty.", job));
                         return;
                     }
 
@@ -801,12 +813,12 @@ namespace JalvaTro
                     {
                         FinishPrint(ok, ok
                             ? "Sent to printer."
-                            : "Print failed: " + (_printer.LastError ?? "unknown error"));
+                            : "Print failed: " + (_printer.LastError ?? "unknown error"), job);
                     });
                 }
                 catch (Exception ex)
                 {
-                    RunOnUiThread(() => FinishPrint(false, "Print error: " + ex.Message));
+                    RunOnUiThread(() => FinishPrint(false, "Print error: " + ex.Message, job));
                 }
             });
         }
