@@ -297,7 +297,7 @@ namespace JalvaTro
             // 1.5.7: respect biometric scan windows — never re-cover system UI
             // while WebAuthn is talking to the OS prompt.
             if (_biometricActive) return;
-            if ((int)Android.OS.Build.VersionCodes.Kitkat > (int)Android.OS.Build.VERSION.SdkInt) return;
+            if (BuildVersionCodes.Kitkat > Build.VERSION.SdkInt) return;
             if (Window?.DecorView == null) return;
 
             var flags =

@@ -107,11 +107,6 @@ namespace Android.OS
         {
             public static BuildVersionCodes SdkInt => BuildVersionCodes.UpsideDownCake;
         }
-
-        public static class VersionCodes
-        {
-            public const int Kitkat = 19;
-        }
     }
 
     public static class Environment
