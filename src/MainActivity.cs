@@ -321,7 +321,7 @@ namespace JalvaTro
         {
             _biometricActive = true;
             if (Window?.DecorView == null) return;
-            Window.DecorView.SystemUiVisibility = 0;   // SystemUiFlags.Visible
+            Window.DecorView.SystemUiVisibility = StatusBarVisibility.Visible;
             try { Window.ClearFlags(WindowManagerFlags.Fullscreen); }
             catch { }
         }
@@ -1095,7 +1095,7 @@ namespace JalvaTro
             if (requestCode != BarcodeScanRequestCode) return;
 
             var code = (resultCode == Result.Ok && data != null)
-                ? (data.GetStringExtra("barcode") ?? "")
+                ? (data.GetStringExtra(BarcodeScanActivity.ExtraBarcode) ?? "")
                 : "";
             DeliverBarcodeToWeb(code);
         }
