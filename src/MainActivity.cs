@@ -161,7 +161,7 @@ namespace JalvaTro
             }
         }
 
-        // 1.5.7: dedicated WebChromeClient that handles web permission
+        // Dedicated WebChromeClient that handles web permission
         // prompts (camera for barcode scanner, etc.)
         // and reports page-load progress.
         sealed class KioskWebChromeClient : WebChromeClient
@@ -187,7 +187,7 @@ namespace JalvaTro
             }
         }
 
-        // 1.5.7: lighter progress-only chrome client.
+        // Lighter progress-only chrome client.
         sealed class ProgressChromeClient : WebChromeClient
         {
             private readonly MainActivity _activity;
@@ -294,7 +294,7 @@ namespace JalvaTro
 
         void ApplyImmersiveMode()
         {
-            // 1.5.7: respect biometric scan windows — never re-cover system UI
+            // Respect biometric scan windows — never re-cover system UI
             // while WebAuthn is talking to the OS prompt.
             if (_biometricActive) return;
             if (BuildVersionCodes.Kitkat > Build.VERSION.SdkInt) return;
@@ -971,7 +971,7 @@ namespace JalvaTro
                 toRequest.Add(Android.Manifest.Permission.AccessFineLocation);
             }
 
-            // 1.5.7: also request CAMERA so the barcode-scanner web flow works.
+            // Also request CAMERA so the barcode-scanner web flow works.
             if (ContextCompat.CheckSelfPermission(this, Android.Manifest.Permission.Camera) != Permission.Granted)
             {
                 toRequest.Add(Android.Manifest.Permission.Camera);
@@ -1020,7 +1020,7 @@ namespace JalvaTro
         {
             base.OnRequestPermissionsResult(requestCode, permissions, grantResults);
 
-            // 1.5.7: settle the pending camera WebView permission request when
+            // Settle the pending camera WebView permission request when
             // the user answers the OS prompt.
             if (_pendingWebPermission != null &&
                 (requestCode == CameraPermissionRequestCode || requestCode == PermissionRequestCode))
